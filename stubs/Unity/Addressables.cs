@@ -25,11 +25,12 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
     {
         public ResourceLocationBase(string name, string id, string providerId, Type t, params IResourceLocation[] dependencies)
         {
-            PrimaryKey = name; InternalId = id; ProviderId = providerId; ResourceType = t;
+            PrimaryKey = name; InternalId = id; providerId_ = providerId; ResourceType = t;
             Dependencies = new List<IResourceLocation>(dependencies ?? new IResourceLocation[0]);
         }
         public string InternalId { get; }
-        public string ProviderId { get; }
+        readonly string providerId_;
+        string IResourceLocation.ProviderId => providerId_;
         public string PrimaryKey { get; set; }
         public Type ResourceType { get; }
         public IList<IResourceLocation> Dependencies { get; }
