@@ -70,12 +70,12 @@ namespace SBGCosmetics.Patches
         /// <summary>The slot the current menu category randomizes, or null when this menu state shouldn't randomize.</summary>
         internal static RandomSlot? CurrentSlot(PlayerCustomizationMenu menu)
         {
-            // Only clubs, balls and, in costume mode, headgear randomize. Every other category
+            // Only clubs, balls and the costume page (Clothing in costume mode) randomize. Every other category
             // returns null, which hides the tiles and stars.
             var cat = (PlayerCosmeticsMetadata.Category)CurrentCategoryField.GetValue(menu);
             if (cat == PlayerCosmeticsMetadata.Category.Putters) return RandomSlot.Club;
             if (cat == PlayerCosmeticsMetadata.Category.GolfBalls) return RandomSlot.Golfball;
-            if (cat == PlayerCosmeticsMetadata.Category.Headgear && CostumeTab.CostumeMode && CostumeTab.Tab != null) return RandomSlot.Costume;
+            if (cat == PlayerCosmeticsMetadata.Category.Clothing && CostumeTab.CostumeMode && CostumeTab.Tab != null) return RandomSlot.Costume;
             return null;
         }
 
@@ -251,10 +251,10 @@ namespace SBGCosmetics.Patches
                 // The persistent guid is preferred, with the reference's metadataKey string as the
                 // fallback. A null or empty key hides the star in BindStar.
                 string key = meta != null ? meta.PersistentGuid : RefKey.GetValue(mr) as string;
-                // In the costume list only costume hats get a star.
+                // In the costume list only costumes get a star.
                 CustomCosmetic cos;
-                // Headgear that is not a registered costume gets no star, and neither does
-                // headgear whose metadata is null.
+                // An item that is not a registered costume gets no star, and neither does one
+                // whose metadata is null.
                 if (slot == RandomSlot.Costume && (!CosmeticRegistry.TryGetByMetadata(meta, out cos) || !cos.IsCostume)) { SetStarVisible(b, false); continue; }
                 BindStar(b.transform, slot.Value, key, 34f, 5f);
             }
