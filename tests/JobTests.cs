@@ -71,7 +71,7 @@ public class JobTests
         Assert.Equal(System.Array.IndexOf(GameRigCache.BodyBoneNames, "Spine1"), body.boneWeights[1].boneIndex0);
         var shoes = Golfer.shoesRenderer.sharedMesh;
         Assert.Equal(GameRigCache.ShoeBoneNames.Length, shoes.bindposes.Length);
-        Assert.Equal(System.Array.IndexOf(GameRigCache.ShoeBoneNames, "R_Ankle"), shoes.boneWeights[2].boneIndex0);
+        Assert.Equal(System.Array.IndexOf(GameRigCache.ShoeBoneNames, "L_Ankle"), shoes.boneWeights[1].boneIndex0);
     }
 
     [Fact]

@@ -99,10 +99,10 @@ static class World
             ("cap.mat", Lit), ("cap.prefab", new { name = "Cap", children = new[] { new { name = "Brim", meshRenderer = new { mesh = Quad, materials = new[] { "cap.mat" } } } } }));
         Bundle("eyes", ("eyes.sbgcos.json", new { id = "t.eyes", category = "eyes", texture = "eyes.png", mask = "mask.png", faceFlags = 1, icon = "eyes.png" }),
             ("eyes.png", Png(8, 8)), ("mask.png", Png(8, 8)));
-        Bundle("shirt", ("shirt.sbgcos.json", new { id = "t.shirt", category = "outfit", cost = 250, prefab = "shirt.prefab", renderer = "Mesh", boneNames = new[] { "Root", "Spine1", "Chest" } }),
-            ("cloth.mat", Lit), ("shirt.prefab", Skinned("Root", "Spine1", "Chest")));
-        Bundle("shoes", ("shoes.sbgcos.json", new { id = "t.shoes", category = "shoes", prefab = "shoes.prefab", renderer = "Mesh", boneNames = new[] { "Root", "L_Ankle", "R_Ankle" } }),
-            ("cloth.mat", Lit), ("shoes.prefab", Skinned("Root", "L_Ankle", "R_Ankle")));
+        Bundle("shirt", ("shirt.sbgcos.json", new { id = "t.shirt", category = "outfit", cost = 250, prefab = "shirt.prefab", renderer = "Mesh", boneNames = new[] { "Root", "Spine1", "Tool1" } }),
+            ("cloth.mat", Lit), ("shirt.prefab", Skinned("Root", "Spine1", "Tool1")));
+        Bundle("shoes", ("shoes.sbgcos.json", new { id = "t.shoes", category = "shoes", prefab = "shoes.prefab", renderer = "Mesh", boneNames = new[] { "Root", "L_Ankle", "Cape" } }),
+            ("cloth.mat", Lit), ("shoes.prefab", Skinned("Root", "L_Ankle", "Cape")));
         Bundle("costume", ("robot.sbgcos.json", new { id = "t.robot", category = "full body", prefab = "robot.prefab",
             costume = new { scaleMode = "Hips", jiggleBones = new[] { new { bone = "Tail", stiffness = 0.3f, includeChildren = true } } } }),
             ("robot.mat", Lit), ("robot.prefab", Humanoid()));
