@@ -233,7 +233,10 @@ static class Program
         {
             var t = new GameObject(b).transform;
             t.SetParent(bones[GameBoneOrder.Parent[b]], false);
-            t.localPosition = b == "Root" ? new Vector3(0, 0.9f, 0) : b.StartsWith("L_") ? new Vector3(0.1f, 0.05f, 0) : b.StartsWith("R_") ? new Vector3(-0.1f, 0.05f, 0) : new Vector3(0, 0.15f, 0);
+            // Unity's convention: facing +Z, the R_ side on +X, the L_ side on -X, the legs pointing down.
+            float side = b.StartsWith("R_") ? 0.1f : b.StartsWith("L_") ? -0.1f : 0;
+            bool leg = new[] { "Thigh", "Knee", "Ankle", "Toe" }.Any(b.Contains);
+            t.localPosition = b == "Root" ? new Vector3(0, 0.9f, 0) : leg ? new Vector3(b.EndsWith("Thigh") ? side : 0, -0.17f, 0) : side != 0 ? new Vector3(side, 0.05f, 0) : new Vector3(0, 0.15f, 0);
             bones[b] = t;
         }
         SkinnedMeshRenderer Skinned(string part, string[] order, Shader shader)

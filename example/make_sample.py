@@ -55,8 +55,8 @@ def node(parts, extra=None):
 arm = lambda s, x: [(s + "UpperArm", [x, 0.1, 0]), (s + "LowerArm", [x, 0, 0]), (s + "Hand", [x, 0, 0])]
 leg = lambda s, x: [(s + "UpperLeg", [x, -0.05, 0]), (s + "LowerLeg", [0, -0.4, 0]), (s + "Foot", [0, -0.4, 0])]
 hips = node(chain[:3])
-hips["children"][0]["children"][0]["children"] += [node(arm("Left", 0.2)), node(arm("Right", -0.2)), node(chain[3:])]
-hips["children"] += [node(leg("Left", 0.1)), node(leg("Right", -0.1)), node([("Tail", [0, 0, -0.1]), ("TailTip", [0, 0, -0.1])])]
+hips["children"][0]["children"][0]["children"] += [node(arm("Left", -0.2)), node(arm("Right", 0.2)), node(chain[3:])]
+hips["children"] += [node(leg("Left", -0.1)), node(leg("Right", 0.1)), node([("Tail", [0, 0, -0.1]), ("TailTip", [0, 0, -0.1])])]
 paths, names = {}, []
 def walk(n, prefix):
     p = prefix + n["name"]; paths[n["name"]] = p

@@ -116,9 +116,16 @@ public class JobTests
         var ctl = Golfer.GetComponent<CostumeController>();
         Assert.True(ctl.HasCostume);
         Assert.True(ctl.HeldItemsMoved);
-        var hips = ctl.Instance.GetComponentInChildren<Animator>(true).GetBoneTransform(HumanBodyBones.Hips);
-        var root = Golfer.GetComponentsInChildren<Transform>(true).First(t => t.name == "Root");
-        Assert.Equal(root.position.y, hips.position.y, 3);
+        var costume = ctl.Instance.GetComponentInChildren<Animator>(true);
+        Transform Bone(string name) => Golfer.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+        Assert.Equal(Bone("Root").position.y, costume.GetBoneTransform(HumanBodyBones.Hips).position.y, 3);
+        // The golfer's right arm turned down and forward: the costume's right arm follows on the golfer's side.
+        var shoulder = Bone("R_Shoulder");
+        shoulder.rotation = Quaternion.FromToRotation(Bone("R_Wrist").position - shoulder.position, new Vector3(0, -1, 1)) * shoulder.rotation;
+        PlayerLoop.RunFrames(2);
+        var arm = costume.GetBoneTransform(HumanBodyBones.RightHand).position - costume.GetBoneTransform(HumanBodyBones.RightUpperArm).position;
+        Assert.True(Vector3.Dot(arm.normalized, new Vector3(0, -1, 1).normalized) > 0.95f, arm.ToString());
+        Assert.True(costume.GetBoneTransform(HumanBodyBones.RightHand).position.x > 0.1f);
         Assert.True(World.Logged("Costume jiggle: 2 bones"));
         Golfer.SetCosmetic(PlayerCosmeticsMetadata.Category.Clothing, null);
         PlayerLoop.RunFrames(2);

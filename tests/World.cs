@@ -70,12 +70,12 @@ static class World
         object Chain(params (string name, float x, float y)[] bones) =>
             bones.Length == 0 ? null : new { name = bones[0].name, position = new[] { bones[0].x, bones[0].y, 0 }, children = new[] { Chain(bones.Skip(1).ToArray()) }.Where(c => c != null) };
         var chest = new { name = "Chest", position = new[] { 0, 0.15f, 0 }, children = new[] {
-            Chain(("Neck", 0, 0.2f), ("Head", 0, 0.1f)), Chain(("LeftUpperArm", 0.2f, 0.1f), ("LeftLowerArm", 0.2f, 0), ("LeftHand", 0.2f, 0)),
-            Chain(("RightUpperArm", -0.2f, 0.1f), ("RightLowerArm", -0.2f, 0), ("RightHand", -0.2f, 0)) } };
+            Chain(("Neck", 0, 0.2f), ("Head", 0, 0.1f)), Chain(("LeftUpperArm", -0.2f, 0.1f), ("LeftLowerArm", -0.2f, 0), ("LeftHand", -0.2f, 0)),
+            Chain(("RightUpperArm", 0.2f, 0.1f), ("RightLowerArm", 0.2f, 0), ("RightHand", 0.2f, 0)) } };
         var hips = new { name = "Hips", position = new[] { 0, 0.9f, 0 }, children = new[] {
             new { name = "Spine", position = new[] { 0, 0.15f, 0 }, children = new object[] { chest } },
-            Chain(("LeftUpperLeg", 0.1f, -0.05f), ("LeftLowerLeg", 0, -0.4f), ("LeftFoot", 0, -0.4f)),
-            Chain(("RightUpperLeg", -0.1f, -0.05f), ("RightLowerLeg", 0, -0.4f), ("RightFoot", 0, -0.4f)), Chain(("Tail", 0, -0.1f), ("TailTip", 0, -0.1f)) } };
+            Chain(("LeftUpperLeg", -0.1f, -0.05f), ("LeftLowerLeg", 0, -0.4f), ("LeftFoot", 0, -0.4f)),
+            Chain(("RightUpperLeg", 0.1f, -0.05f), ("RightLowerLeg", 0, -0.4f), ("RightFoot", 0, -0.4f)), Chain(("Tail", 0, -0.1f), ("TailTip", 0, -0.1f)) } };
         var human = new Dictionary<string, string> { ["Hips"] = "Armature/Hips", ["Spine"] = "Armature/Hips/Spine", ["Chest"] = "Armature/Hips/Spine/Chest",
             ["Neck"] = "Armature/Hips/Spine/Chest/Neck", ["Head"] = "Armature/Hips/Spine/Chest/Neck/Head" };
         foreach (var s in new[] { "Left", "Right" })
@@ -141,7 +141,10 @@ static class World
         foreach (var b in GameBoneOrder.Shoes)
         {
             (bones[b] = new GameObject(b).transform).SetParent(bones[GameBoneOrder.Parent[b]], false);
-            bones[b].localPosition = new Vector3(b.StartsWith("L_") ? 0.1f : b.StartsWith("R_") ? -0.1f : 0, b == "Root" ? 0.9f : 0.1f, 0);
+            // Facing +Z: the R_ side on +X, the L_ side on -X, the legs pointing down.
+            bool leg = new[] { "Thigh", "Knee", "Ankle", "Toe" }.Any(b.Contains);
+            float side = leg && !b.EndsWith("Thigh") ? 0 : b.StartsWith("R_") ? 0.1f : b.StartsWith("L_") ? -0.1f : 0;
+            bones[b].localPosition = new Vector3(side, b == "Root" ? 0.9f : leg ? -0.15f : 0.1f, 0);
         }
         foreach (var (part, order) in new[] { ("Body", GameBoneOrder.Body), ("Shoes", GameBoneOrder.Shoes) })
         {
