@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Writes a sample plug-in folder for the example: .sbgcos bundles in the README's zip format
-(a hat, a face feature, clothing, shoes, a costume and one broken bundle) and the config file."""
+(a hat, face glasses, a face feature, clothing, shoes, a costume and one broken bundle) and the config file."""
 import json, os, struct, sys, zipfile, zlib
 
 out = sys.argv[1] if len(sys.argv) > 1 else "sample-plugins"
@@ -32,6 +32,9 @@ bundle("hat", {
                         "variations": [{"tint": [1, 1, 1, 1]}, {"tint": [0.2, 0.4, 1, 1], "emissive": [1, 0.5, 0]}]},
     "cap.mat": lit,
     "cap.prefab": {"name": "Cap", "children": [{"name": "Brim", "meshRenderer": {"mesh": quad, "materials": ["cap.mat"]}}]}})
+bundle("glasses", {
+    "glasses.sbgcos.json": {"id": "sample.glasses", "category": "face", "prefab": "glasses.prefab"},
+    "glasses.mat": lit, "glasses.prefab": {"name": "Glasses", "children": [{"name": "Lens", "meshRenderer": {"mesh": quad, "materials": ["glasses.mat"]}}]}})
 bundle("eyes", {
     "eyes.sbgcos.json": {"id": "sample.eyes", "category": "eyes", "texture": "eyes.png", "mask": "eyes_mask.png", "faceFlags": 1, "icon": "eyes.png"},
     "eyes.png": png(8, 8, [20, 20, 20, 255]), "eyes_mask.png": png(8, 8, [255, 255, 255, 255])})

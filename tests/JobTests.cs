@@ -20,7 +20,7 @@ public class JobTests
     [Fact]
     public void LoadScansTheFolderAndRefusesBadBundles()
     {
-        Assert.Equal(new[] { "t.cap", "t.eyes", "t.robot", "t.shirt", "t.shoes" }, CosmeticRegistry.All.Select(c => c.Id).OrderBy(i => i));
+        Assert.Equal(new[] { "t.cap", "t.eyes", "t.glasses", "t.robot", "t.shirt", "t.shoes" }, CosmeticRegistry.All.Select(c => c.Id).OrderBy(i => i));
         Assert.True(World.Logged("broken.sbgcos: bad manifest"));
         Assert.True(World.Logged("duplicate id"));
         Assert.Equal(CosmeticCategory.Costume, World.Get("t.robot").Category);
@@ -75,8 +75,10 @@ public class JobTests
     }
 
     [Fact]
-    public void HatSitsOnTheHeadScaled()
+    public void HatAndFaceModelsSitOnTheHead()
     {
+        Golfer.SetCosmetic(PlayerCosmeticsMetadata.Category.UpperFace, World.KeyOf("t.glasses"));
+        Assert.Contains(Golfer.headRoot.GetComponentsInChildren<Renderer>(true), r => r.name == "Lens");
         Golfer.SetCosmetic(PlayerCosmeticsMetadata.Category.Hat, World.KeyOf("t.cap"));
         var brim = Golfer.headRoot.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Brim");
         var head = Golfer.GetComponentsInChildren<Transform>(true).First(t => t.name == "Head");

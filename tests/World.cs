@@ -97,6 +97,8 @@ static class World
             prefab = "cap.prefab", modelScale = 1.5f, modelOffset = new[] { 0, 0.1f, 0 }, materials = new[] { new { material = "cap", emissionStrength = 2f } },
             variations = new[] { new { tint = new[] { 1f, 1, 1, 1 }, emissive = (float[])null }, new { tint = new[] { 0.2f, 0.4f, 1, 1 }, emissive = new[] { 1f, 0.5f, 0 } } } }),
             ("cap.mat", Lit), ("cap.prefab", new { name = "Cap", children = new[] { new { name = "Brim", meshRenderer = new { mesh = Quad, materials = new[] { "cap.mat" } } } } }));
+        Bundle("glasses", ("glasses.sbgcos.json", new { id = "t.glasses", category = "face", prefab = "glasses.prefab" }), ("lens.mat", Lit),
+            ("glasses.prefab", new { name = "Glasses", children = new[] { new { name = "Lens", meshRenderer = new { mesh = Quad, materials = new[] { "lens.mat" } } } } }));
         Bundle("eyes", ("eyes.sbgcos.json", new { id = "t.eyes", category = "eyes", texture = "eyes.png", mask = "mask.png", faceFlags = 1, icon = "eyes.png" }),
             ("eyes.png", Png(8, 8)), ("mask.png", Png(8, 8)));
         Bundle("shirt", ("shirt.sbgcos.json", new { id = "t.shirt", category = "outfit", cost = 250, prefab = "shirt.prefab", renderer = "Mesh", boneNames = new[] { "Root", "Spine1", "Tool1" } }),

@@ -1,7 +1,8 @@
 // Stand-in for the game's PlayerCosmeticsSwitcher (global namespace): the component on a golfer
 // that equips cosmetics by key. It loads the metadata and the model through Addressables and
 // puts them on the golfer: clothing and shoes meshes on the skinned renderers, face features on
-// the head material, head objects under headRoot, a club in the right hand. Plain work only.
+// the head material, head objects (hats, hair, face models) under headRoot, a club in the right
+// hand. Plain work only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +77,6 @@ public class PlayerCosmeticsSwitcher : MonoBehaviour
                 shoesRenderer.sharedMesh = shoes?.sharedMesh ?? shoesDefaultMesh;
                 if (shoes != null) shoesRenderer.sharedMaterials = shoes.sharedMaterials;
                 break;
-            case PlayerCosmeticsMetadata.Category.UpperFace: case PlayerCosmeticsMetadata.Category.LowerFace:
             case PlayerCosmeticsMetadata.Category.Eyes: case PlayerCosmeticsMetadata.Category.Mouth:
             case PlayerCosmeticsMetadata.Category.Eyebrows: case PlayerCosmeticsMetadata.Category.Cheeks:
                 var face = model as PlayerCosmeticFaceFeature;
