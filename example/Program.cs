@@ -158,6 +158,10 @@ static class Program
             Say("clothing page: " + GridItems(menu));
             CostumeTab.Tab.button.onClick.Invoke();
             Say("costume page: " + GridItems(menu) + $", tab selected {CostumeTab.Tab.selected.activeSelf}");
+            var clothingTab = menu.tabs[(int)PlayerCosmeticsMetadata.Category.Clothing];
+            clothingTab.button.onClick.Invoke();
+            Say("Clothing tab clicked: " + GridItems(menu) + $", Clothing tab selected {clothingTab.selected.activeSelf}, costume tab selected {CostumeTab.Tab.selected.activeSelf}");
+            CostumeTab.Tab.button.onClick.Invoke();
             foreach (var b in menu.cosmeticsButtons.Where(b => b.gameObject.activeSelf).Skip(1))
                 if (menu.tooltip.entries.TryGetValue(b.select.image.rectTransform, out var tip)) Say($"tooltip: {tip.title} / {tip.text}");
             menu.cosmeticsButtons[1].select.onClick.Invoke();

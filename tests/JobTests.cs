@@ -148,6 +148,12 @@ public class JobTests
         CostumeTab.Tab.button.onClick.Invoke();
         Assert.Equal(new[] { "t.robot" }, Shown(menu));
         Assert.True(CostumeTab.Tab.selected.activeSelf);
+        // A click on the Clothing tab leaves the costume page, which stands on the same category.
+        var clothing = menu.tabs[(int)PlayerCosmeticsMetadata.Category.Clothing];
+        clothing.button.onClick.Invoke();
+        Assert.Equal(new[] { "t.shirt" }, Shown(menu));
+        Assert.True(clothing.selected.activeSelf);
+        Assert.False(CostumeTab.Tab.selected.activeSelf);
     }
 
     [Fact]

@@ -153,11 +153,14 @@ namespace SBGCosmetics.Patches
         }
 
         // Selecting another tab by hand takes the page back.
-        internal static void BeforeSetCategory()
+        internal static void BeforeSetCategory(ref bool force)
         {
             // Any switch not made by Open turns costume mode off, including a direct click on the
-            // Clothing tab.
-            if (!_switching) CostumeMode = false;
+            // Clothing tab; leaving the costume page forces the switch, since that page already
+            // stands on the Clothing category and the game would return early.
+            if (_switching) return;
+            if (CostumeMode) force = true;
+            CostumeMode = false;
         }
 
         // Highlights our tab on the costume page and unhighlights the
@@ -296,9 +299,9 @@ namespace SBGCosmetics.Patches
     [HarmonyPatch(typeof(PlayerCustomizationMenu), "SetCategory", new System.Type[] { typeof(int), typeof(bool) })]
     internal static class MenuSetCategoryPatch
     {
-        // Runs before the game switches category; the postfix's category argument is bound by name
-        // to the original method's parameter.
-        private static void Prefix() => CostumeTab.BeforeSetCategory();
+        // Runs before the game switches category; the prefix's force and the postfix's category
+        // arguments are bound by name to the original method's parameters.
+        private static void Prefix(ref bool force) => CostumeTab.BeforeSetCategory(ref force);
 
         private static void Postfix(PlayerCustomizationMenu __instance, int category)
         {
