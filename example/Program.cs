@@ -153,15 +153,19 @@ static class Program
             menu = go.AddComponent<PlayerCustomizationMenu>();
             menu.player = player; menu.preview = preview;
             menu.Initialize();
-            Say($"costume tab: {CostumeTab.Tab?.name}, outfit row: {string.Join(", ", CostumeTab.Tab.transform.parent.Cast<Transform>().Select(t => t.name))}");
+            var tab = CostumeTab.Tab;
+            Say(tab == null ? "costume tab: none (Costume/MenuTab off)" : $"costume tab: {tab.name}, outfit row: {string.Join(", ", tab.transform.parent.Cast<Transform>().Select(t => t.name))}");
             menu.SetCategory((int)PlayerCosmeticsMetadata.Category.Clothing, false);
             Say("clothing page: " + GridItems(menu));
-            CostumeTab.Tab.button.onClick.Invoke();
-            Say("costume page: " + GridItems(menu) + $", tab selected {CostumeTab.Tab.selected.activeSelf}");
-            var clothingTab = menu.tabs[(int)PlayerCosmeticsMetadata.Category.Clothing];
-            clothingTab.button.onClick.Invoke();
-            Say("Clothing tab clicked: " + GridItems(menu) + $", Clothing tab selected {clothingTab.selected.activeSelf}, costume tab selected {CostumeTab.Tab.selected.activeSelf}");
-            CostumeTab.Tab.button.onClick.Invoke();
+            if (tab != null)
+            {
+                tab.button.onClick.Invoke();
+                Say("costume page: " + GridItems(menu) + $", tab selected {tab.selected.activeSelf}");
+                var clothingTab = menu.tabs[(int)PlayerCosmeticsMetadata.Category.Clothing];
+                clothingTab.button.onClick.Invoke();
+                Say("Clothing tab clicked: " + GridItems(menu) + $", Clothing tab selected {clothingTab.selected.activeSelf}, costume tab selected {tab.selected.activeSelf}");
+                tab.button.onClick.Invoke();
+            }
             foreach (var b in menu.cosmeticsButtons.Where(b => b.gameObject.activeSelf).Skip(1))
                 if (menu.tooltip.entries.TryGetValue(b.select.image.rectTransform, out var tip)) Say($"tooltip: {tip.title} / {tip.text}");
             menu.cosmeticsButtons[1].select.onClick.Invoke();
@@ -189,7 +193,7 @@ static class Program
             foreach (var f in Directory.GetFiles(Paths.ConfigPath, "*.json")) Say($"{Path.GetFileName(f)}: {File.ReadAllText(f).Replace("\n", " ")}");
         });
 
-        Job("freeze bomb debug log (Developer/CostumeDebug)", () =>
+        Job("freeze bomb debug log", () =>
         {
             var wall = new GameObject("Wall", typeof(BoxCollider));
             wall.transform.position = new Vector3(0, 1, 5);
