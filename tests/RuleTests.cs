@@ -116,6 +116,6 @@ public class RuleTests
         Assert.Contains("Body scale 1,", SpawnLog(""));
         Assert.Contains("Head scale 0.932,", SpawnLog("head"));
         Assert.Contains("None scale 1,", SpawnLog("None"));
-        Assert.Contains("Height scale ", SpawnLog("bogus"));
+        Assert.Contains("Height scale 1.5,", SpawnLog("bogus"));
     }
 }

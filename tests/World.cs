@@ -84,7 +84,7 @@ static class World
             human[s + "UpperLeg"] = $"Armature/Hips/{s}UpperLeg"; human[s + "LowerLeg"] = human[s + "UpperLeg"] + $"/{s}LowerLeg"; human[s + "Foot"] = human[s + "LowerLeg"] + $"/{s}Foot";
         }
         return new { name = "Robot", humanBones = human, children = new object[] { new { name = "Armature", children = new[] { hips } },
-            new { name = "Body", skinnedMeshRenderer = new { mesh = Quad, materials = new[] { "robot.mat" }, bones = new[] { "Armature/Hips" } } } } };
+            new { name = "Body", scale = new[] { 0.5f, 0.5f, 0.5f }, skinnedMeshRenderer = new { mesh = new { vertices = new[] { 0, 2.4f, 0, -0.1f, 0, 0, 0.1f, 0, 0 }, triangles = new[] { 0, 1, 2 } }, materials = new[] { "robot.mat" }, bones = new[] { "Armature/Hips" } } } } };
     }
 
     public static void Start()
@@ -95,7 +95,7 @@ static class World
         Directory.CreateDirectory(Folder);
         Bundle("hat", ("cap.sbgcos.json", new { id = "t.cap", category = "hat", displayName = "Cap", localizedNames = new Dictionary<string, string> { ["de"] = "Mütze" },
             prefab = "cap.prefab", modelScale = 1.5f, modelOffset = new[] { 0, 0.1f, 0 }, materials = new[] { new { material = "cap", emissionStrength = 2f } },
-            variations = new[] { new { tint = new[] { 1f, 1, 1, 1 }, emissive = (float[])null }, new { tint = new[] { 0.2f, 0.4f, 1, 1 }, emissive = new[] { 1f, 0.5f, 0 } } } }),
+            variations = new[] { new { tint = new[] { 1f, 1, 1, 1 }, emissive = (float[])null }, new { tint = new[] { 0.2f, 0.4f, 1 }, emissive = new[] { 1f, 0.5f, 0 } } } }),
             ("cap.mat", Lit), ("cap.prefab", new { name = "Cap", children = new[] { new { name = "Brim", meshRenderer = new { mesh = Quad, materials = new[] { "cap.mat" } } } } }));
         Bundle("glasses", ("glasses.sbgcos.json", new { id = "t.glasses", category = "face", prefab = "glasses.prefab" }), ("lens.mat", Lit),
             ("glasses.prefab", new { name = "Glasses", children = new[] { new { name = "Lens", meshRenderer = new { mesh = Quad, materials = new[] { "lens.mat" } } } } }));

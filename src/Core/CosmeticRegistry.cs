@@ -564,10 +564,10 @@ namespace SBGCosmetics.Core
 
         private static Color Col(float[] v, Color def)
         {
-            // Fewer than three values gives the default; with exactly three, alpha is 0, e.g.
-            // [1,0,0] is red with alpha 0.
+            // Fewer than three values gives the default; with exactly three, alpha is 1, e.g.
+            // [1,0,0] is opaque red.
             if (v == null || v.Length < 3) return def;
-            return new Color(v[0], v[1], v[2], v.Length > 3 ? v[3] : 0f);
+            return new Color(v[0], v[1], v[2], v.Length > 3 ? v[3] : 1f);
         }
 
         public static PlayerCosmeticsMetadata.TeamFlags ParseTeams(string s)

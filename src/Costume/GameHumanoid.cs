@@ -39,7 +39,9 @@ namespace SBGCosmetics.Costume
                     // in rather than its bind pose.
                     s.BakeMesh(mesh, true);
                     var v = mesh.vertices;
-                    var toRoot = root.worldToLocalMatrix * s.transform.localToWorldMatrix;
+                    // The bake keeps the renderer's scale in the vertices, so only its position
+                    // and rotation are added back.
+                    var toRoot = root.worldToLocalMatrix * Matrix4x4.TRS(s.transform.position, s.transform.rotation, Vector3.one);
                     // Samples every third vertex, moving each from the renderer's space into root
                     // space before taking its y, so the result can sit slightly below the highest
                     // vertex.
