@@ -100,14 +100,18 @@ public class JobTests
     [Fact]
     public void VariationTintsAndScalesTheEmission()
     {
+        // the marked model keeps each variant's extra texture on a copy that follows that variant
+        var model = (GameObject)Addressables.LoadAssetAsync<Object>(World.Get("t.cap").ModelKey).WaitForCompletion();
+        Material Brim(Component root) => root.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Brim").sharedMaterial;
         Golfer.SetCosmetic(PlayerCosmeticsMetadata.Category.Hat, World.KeyOf("t.cap", 1));
-        var m = Golfer.headRoot.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Brim").sharedMaterial;
+        var m = Brim(Golfer.headRoot);
         Assert.Equal(new Color(0.2f, 0.4f, 1, 1), m.color);
         Assert.Equal(new Color(2, 1, 0, 1), m.GetColor("_EmissiveColor"));
         Assert.True(m.IsKeywordEnabled("_EMISSION"));
+        Assert.Equal(("v1", new Color(0.2f, 0.4f, 1, 1)), (Brim(model.transform).mainTexture?.name, Brim(model.transform).color));
         Golfer.SetCosmetic(PlayerCosmeticsMetadata.Category.Hat, World.KeyOf("t.cap", 0));
-        m = Golfer.headRoot.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "Brim").sharedMaterial;
-        Assert.Equal(new Color(0.5f, 0.1f, 0, 1), m.GetColor("_EmissiveColor"));
+        Assert.Equal(new Color(0.5f, 0.1f, 0, 1), Brim(Golfer.headRoot).GetColor("_EmissiveColor"));
+        Assert.Equal(("v0", Color.white), (Brim(model.transform).mainTexture?.name, Brim(model.transform).color));
     }
 
     [Fact]

@@ -95,8 +95,9 @@ static class World
         Directory.CreateDirectory(Folder);
         Bundle("hat", ("cap.sbgcos.json", new { id = "t.cap", category = "hat", displayName = "Cap", localizedNames = new Dictionary<string, string> { ["de"] = "Mütze" },
             prefab = "cap.prefab", modelScale = 1.5f, modelOffset = new[] { 0, 0.1f, 0 }, materials = new[] { new { material = "cap", emissionStrength = 2f } },
-            variations = new[] { new { tint = new[] { 1f, 1, 1, 1 }, emissive = (float[])null }, new { tint = new[] { 0.2f, 0.4f, 1 }, emissive = new[] { 1f, 0.5f, 0 } } } }),
-            ("cap.mat", Lit), ("cap.prefab", new { name = "Cap", children = new[] { new { name = "Brim", meshRenderer = new { mesh = Quad, materials = new[] { "cap.mat" } } } } }));
+            variations = new[] { new { tint = new[] { 1f, 1, 1, 1 }, emissive = (float[])null, otherMaterials = new[] { new { material = "cap", texture = "v0.png" } } },
+                new { tint = new[] { 0.2f, 0.4f, 1 }, emissive = new[] { 1f, 0.5f, 0 }, otherMaterials = new[] { new { material = "cap", texture = "v1.png" } } } } }),
+            ("cap.mat", Lit), ("v0.png", Png(4, 4)), ("v1.png", Png(4, 4)), ("cap.prefab", new { name = "Cap", children = new[] { new { name = "Brim", meshRenderer = new { mesh = Quad, materials = new[] { "cap.mat" } } } } }));
         Bundle("glasses", ("glasses.sbgcos.json", new { id = "t.glasses", category = "face", prefab = "glasses.prefab" }), ("lens.mat", Lit),
             ("glasses.prefab", new { name = "Glasses", children = new[] { new { name = "Lens", meshRenderer = new { mesh = Quad, materials = new[] { "lens.mat" } } } } }));
         Bundle("eyes", ("eyes.sbgcos.json", new { id = "t.eyes", category = "eyes", texture = "eyes.png", mask = "mask.png", faceFlags = 1, icon = "eyes.png" }),

@@ -173,12 +173,13 @@ namespace SBGCosmetics.Patches
                         if (!marker.Copies.TryGetValue(baseName, out var comp))
                         {
                             // The copy is named base + " (Instance)", so BaseName maps it back to
-                            // the same key; on the next switch the slot's material (the copy)
-                            // still matches, and the cached copy is reused with its texture
-                            // overwritten.
+                            // the same key; on the next switch the slot's material still matches,
+                            // and the cached copy is reused, refreshed from the newly applied
+                            // material before its texture is overwritten.
                             comp = new Material(m) { name = baseName + " (Instance)" };
                             marker.Copies[baseName] = comp;
                         }
+                        else if (comp != m) comp.CopyPropertiesFromMaterial(m);
                         // Both the _MainTex and _BaseMap names are set, so the texture lands
                         // whichever of them the shader exposes.
                         if (comp.HasProperty("_MainTex")) comp.SetTexture("_MainTex", ex.Value);

@@ -250,7 +250,15 @@ namespace UnityEngine
         public Transform transform => gameObjectRef?.transform;
         public override string name { get => gameObjectRef?.name ?? ""; set { if (gameObjectRef != null) gameObjectRef.name = value; } }
         public string tag => gameObject.tag;
-        protected internal virtual Component CloneComponent() { var c = (Component)MemberwiseClone(); c.awoken = c.started = false; c.ResetClone(); return c; }
+        protected internal virtual Component CloneComponent()
+        {
+            var c = (Component)MemberwiseClone(); c.awoken = c.started = false; c.ResetClone();
+            // As in Unity, a field marked [NonSerialized] is not copied.
+            for (var t = GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.IsNotSerialized) f.SetValue(c, null);
+            return c;
+        }
         void ResetClone() { destroyed = false; lock (Live) Live.Add(this); }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);

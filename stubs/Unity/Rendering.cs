@@ -103,6 +103,12 @@ namespace UnityEngine
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public string[] shaderKeywords => keywords.ToArray();
+        /// <summary>Takes the other material's property values and keywords; the shader stays.</summary>
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            colors = new Dictionary<string, Color>(mat.colors); textures = new Dictionary<string, Texture>(mat.textures);
+            floats = new Dictionary<string, float>(mat.floats); keywords = new HashSet<string>(mat.keywords);
+        }
     }
 
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
@@ -148,7 +154,9 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public Material[] sharedMaterials = new Material[0];
+        Material[] _materials = new Material[0];
+        /// <summary>As in Unity, the getter hands out a copy of the array and the setter stores one.</summary>
+        public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? new Material[0]).Clone(); }
         public bool enabled = true;
         public bool forceRenderingOff;
         public bool receiveShadows = true;
@@ -156,13 +164,13 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public Material sharedMaterial
         {
-            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-            set { if (sharedMaterials.Length == 0) sharedMaterials = new[] { value }; else { var m = (Material[])sharedMaterials.Clone(); m[0] = value; sharedMaterials = m; } }
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set { var m = sharedMaterials; if (m.Length == 0) m = new[] { value }; else m[0] = value; sharedMaterials = m; }
         }
         /// <summary>Renderer.materials hands out per-renderer copies, as Unity does on first access.</summary>
         public Material[] materials
         {
-            get { sharedMaterials = sharedMaterials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); return sharedMaterials; }
+            get { _materials = _materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); return sharedMaterials; }
             set => sharedMaterials = value;
         }
         public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
