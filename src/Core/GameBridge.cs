@@ -386,7 +386,7 @@ namespace SBGCosmetics.Core
                     // Counts the outstanding loads. With no locations the handler returns at once
                     // and no file is written.
                     int pending = h.Result?.Count ?? 0;
-                    if (pending == 0) return;
+                    if (pending == 0) { Addressables.Release(h); return; }
                     foreach (var loc in h.Result)
                     {
                         // Each location's primary key is passed back to Addressables to load that
@@ -410,6 +410,7 @@ namespace SBGCosmetics.Core
                                     ["variations"] = md.variations?.Length ?? 0,
                                     ["custom"] = CosmeticRegistry.IsCustom(md)
                                 });
+                            Addressables.Release(m);
                             if (--pending == 0) {
                                 Directory.CreateDirectory(Folder);
                                 File.WriteAllText(Path.Combine(Folder, "game_cosmetics.json"), arr.ToString());
@@ -417,6 +418,7 @@ namespace SBGCosmetics.Core
                             }
                         };
                     }
+                    Addressables.Release(h);
                 }
                 catch (Exception e) { Plugin.Log.LogError($"Cosmetics dump failed: {e}"); }
             };

@@ -219,7 +219,10 @@ namespace SBGCosmetics.Costume
             GameHumanoid.ApplyTPose(proxy);
             var avatar = GameHumanoid.BuildAvatar(proxy);
             if (avatar == null || !avatar.isValid || !avatar.isHuman)
+            {
+                UnityEngine.Object.Destroy(proxy.gameObject);
                 throw new InvalidOperationException("could not build a Humanoid avatar for the game rig");
+            }
             var rig = new GameRig { Proxy = proxy, Avatar = avatar };
             _rigs[rigRoot.name] = rig;
             Plugin.Log.LogInfo($"Built Humanoid avatar for rig '{rigRoot.name}' ({bones.Count} transforms).");

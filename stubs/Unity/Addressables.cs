@@ -80,7 +80,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public struct AsyncOperationHandle<T>
     {
         internal Box _box;
-        internal sealed class Box { public T Result; public AsyncOperationStatus Status; public Exception Error; }
+        internal sealed class Box { public T Result; public AsyncOperationStatus Status; public Exception Error; public Action Release; }
         internal static AsyncOperationHandle<T> Done(T result, Exception error) =>
             new AsyncOperationHandle<T> { _box = new Box { Result = result, Status = error == null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed, Error = error } };
         public bool IsDone => true;
@@ -132,8 +132,13 @@ namespace UnityEngine.AddressableAssets
             if (provider == null) return AsyncOperationHandle<T>.Done(default, new Exception("no provider " + loc.ProviderId));
             T result = default; Exception error = null;
             provider.Provide(new ProvideHandle(loc, typeof(T), (o, ok, e) => { if (ok && o is T t) result = t; else error = e ?? new Exception("provider failed for " + key); }));
-            return AsyncOperationHandle<T>.Done(result, error);
+            var handle = AsyncOperationHandle<T>.Done(result, error);
+            handle._box.Release = () => provider.Release(loc, result);
+            return handle;
         }
+
+        /// <summary>Hands a loaded asset back to the provider that served it; a locations handle holds nothing.</summary>
+        public static void Release<T>(AsyncOperationHandle<T> handle) { handle._box.Release?.Invoke(); handle._box.Release = null; }
     }
 
     public class AssetReference
