@@ -90,18 +90,18 @@ namespace SBGCosmetics.Core
 
             // bindposes carried over from the mesh wherever a manifest bone matches a game bone by name;
             // first match wins
-            var setBindpose = mesh.bindposes;
+            var meshBindposes = mesh.bindposes;
             var gameBindposes = new Matrix4x4[gameBones.Length];
             var hasOwn = new bool[gameBones.Length];
             // bounded by both lengths so a manifest longer than the mesh's bindposes can't index
             // past them
-            for (int i = 0; i < manifest.Count && i < setBindpose.Length; i++)
+            for (int i = 0; i < manifest.Count && i < meshBindposes.Length; i++)
             {
                 int gIdx = map[i];
                 // folded bones are skipped, so an ancestor only ever takes the bindpose recorded
                 // under its own name
                 if (manifest[i] != gameBones[gIdx] || hasOwn[gIdx]) continue;
-                gameBindposes[gIdx] = setBindpose[i];
+                gameBindposes[gIdx] = meshBindposes[i];
                 hasOwn[gIdx] = true;
             }
             for (int g = 0; g < gameBindposes.Length; g++)

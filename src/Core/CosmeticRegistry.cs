@@ -410,10 +410,10 @@ namespace SBGCosmetics.Core
             // Rotation is read as x, y, z, w. A short or missing array gives a zero or identity
             // value, and when all three are near zero or identity nothing is changed.
             var pivot = center != null && center.Length >= 3 ? new Vector3(center[0], center[1], center[2]) : Vector3.zero;
-            var under = rotation != null && rotation.Length >= 4 ? new Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]) : Quaternion.identity;
+            var spin = rotation != null && rotation.Length >= 4 ? new Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]) : Quaternion.identity;
             var move = offset != null && offset.Length >= 3 ? new Vector3(offset[0], offset[1], offset[2]) : Vector3.zero;
-            if (pivot.sqrMagnitude < 1E-10f && move.sqrMagnitude < 1E-10f && Quaternion.Angle(under, Quaternion.identity) < 0.01f) return;
-            under = Quaternion.Normalize(under);
+            if (pivot.sqrMagnitude < 1E-10f && move.sqrMagnitude < 1E-10f && Quaternion.Angle(spin, Quaternion.identity) < 0.01f) return;
+            spin = Quaternion.Normalize(spin);
 
             var templateRoot = template.transform;
             for (int i = 0; i < templateRoot.childCount; i++)
@@ -421,8 +421,8 @@ namespace SBGCosmetics.Core
                 var child = templateRoot.GetChild(i);
                 // Each child's position becomes R(p - pivot) + offset. E.g. pivot (0,1,0) with 90°
                 // about Y moves a child at (1,1,0) to (0,0,-1), so the pivot ends at the origin.
-                child.localPosition = under * (child.localPosition - pivot) + move;
-                child.localRotation = under * child.localRotation;
+                child.localPosition = spin * (child.localPosition - pivot) + move;
+                child.localRotation = spin * child.localRotation;
             }
 
             var filter = template.GetComponent<MeshFilter>();
@@ -434,12 +434,12 @@ namespace SBGCosmetics.Core
                 var moved = UnityEngine.Object.Instantiate(filter.sharedMesh);
                 moved.name = filter.sharedMesh.name;
                 var verts = moved.vertices;
-                for (int i = 0; i < verts.Length; i++) verts[i] = under * (verts[i] - pivot) + move;
+                for (int i = 0; i < verts.Length; i++) verts[i] = spin * (verts[i] - pivot) + move;
                 moved.vertices = verts;
-                var normals = moved.normals; for (int i = 0; i < normals.Length; i++) normals[i] = under * normals[i];
+                var normals = moved.normals; for (int i = 0; i < normals.Length; i++) normals[i] = spin * normals[i];
                 if (normals.Length == verts.Length) moved.normals = normals;
                 var tangents = moved.tangents;
-                for (int i = 0; i < tangents.Length; i++) { Vector3 d = under * new Vector3(tangents[i].x, tangents[i].y, tangents[i].z); tangents[i] = new Vector4(d.x, d.y, d.z, tangents[i].w); }
+                for (int i = 0; i < tangents.Length; i++) { Vector3 d = spin * new Vector3(tangents[i].x, tangents[i].y, tangents[i].z); tangents[i] = new Vector4(d.x, d.y, d.z, tangents[i].w); }
                 if (tangents.Length == verts.Length) moved.tangents = tangents;
                 moved.RecalculateBounds();
                 filter.sharedMesh = moved;
@@ -504,9 +504,9 @@ namespace SBGCosmetics.Core
             // registration still yields a model.
             if (source == null) { Plugin.Log.LogError($"{c.Id}: no SkinnedMeshRenderer in the prefab."); return go; }
 
-            // Shoes pass true as the remapper's tunic argument; body passes false.
-            bool tunic = c.Category == CosmeticCategory.Shoes;
-            smr.sharedMesh = BodyMeshRemapper.ForGame(c, source.sharedMesh, tunic);
+            // Shoes pass true as the remapper's shoes argument; body passes false.
+            bool shoes = c.Category == CosmeticCategory.Shoes;
+            smr.sharedMesh = BodyMeshRemapper.ForGame(c, source.sharedMesh, shoes);
             // Materials are copied so shader fixing leaves the bundle's materials alone; null
             // slots stay null.
             var mats = source.sharedMaterials.Select(m => m == null ? null : new Material(m) { name = m.name }).ToArray();

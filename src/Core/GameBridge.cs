@@ -324,7 +324,7 @@ namespace SBGCosmetics.Core
                 var skeleton = new JArray();
                 // Walk records the "Bones" container itself with a null parent, then every
                 // descendant depth-first.
-                if (bones != null) Walk(bones, null, "", ref skeleton);
+                if (bones != null) Walk(bones, null, "", skeleton);
                 // Each body bone's rest relative to the rig root, from the bindposes.
                 var restInRoot = new JArray();
                 var smr = sw.bodyRenderer;
@@ -353,8 +353,8 @@ namespace SBGCosmetics.Core
                     ["version"] = Application.version,
                     ["unity"] = Application.unityVersion,
                     ["skeleton"] = skeleton,
-                    ["bodyBones"] = new JArray(smr.bones.Select(b => (object)b.name).ToArray()),
-                    ["shoeBones"] = sw.shoesRenderer != null ? new JArray(sw.shoesRenderer.bones.Select(b => (object)b.name).ToArray()) : new JArray(),
+                    ["bodyBones"] = new JArray(smr.bones.Select(b => b.name).ToArray()),
+                    ["shoeBones"] = sw.shoesRenderer != null ? new JArray(sw.shoesRenderer.bones.Select(b => b.name).ToArray()) : new JArray(),
                     ["restInRoot"] = restInRoot,
                     ["headCosmeticsRoot"] = sw.headRoot != null ? Costume.CostumeSystem.PathFrom(root, sw.headRoot) : null
                 };
@@ -378,7 +378,7 @@ namespace SBGCosmetics.Core
             // Set before the asynchronous load starts, so a second call made while loading does
             // not start another dump.
             _cosmeticsStarted = true;
-            var locs = Addressables.LoadResourceLocationsAsync("cosmetics-metadata", typeof(PlayerCosmeticsMetadata));
+            var locs = Addressables.LoadResourceLocationsAsync(AddressablesBridge.MetadataLabel, typeof(PlayerCosmeticsMetadata));
             locs.Completed += h => {
                 try
                 {
@@ -429,7 +429,7 @@ namespace SBGCosmetics.Core
         /// holds only the parent's name, while "path" joins names with "/" from the starting node,
         /// e.g. "Bones/Root/Spine1".
         /// </summary>
-        static void Walk(Transform t, string parent, string path, ref JArray a)
+        static void Walk(Transform t, string parent, string path, JArray a)
         {
             var p = string.IsNullOrEmpty(path) ? t.name : path + "/" + t.name;
             a.Add(new JObject {
@@ -439,7 +439,7 @@ namespace SBGCosmetics.Core
                 ["scale"] = new JArray { t.localScale.x, t.localScale.y, t.localScale.z }
             });
             // Pre-order recursion, so each parent entry precedes its children in the array.
-            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), t.name, p, ref a);
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), t.name, p, a);
         }
     }
 }

@@ -393,7 +393,7 @@ public static class RandomLoadouts
             var team = sw.GetEffectiveTeam();
             // Modes are read for the loadout equipped for the effective team, so each team and
             // loadout pair rolls from its own settings.
-            var slot = pc!.GetEquippedLoadoutIndex(team);
+            var loadout = pc!.GetEquippedLoadoutIndex(team);
 
             // Cleared before rolling so that a slot which is now Off is not re-applied from an
             // older pick.
@@ -406,7 +406,7 @@ public static class RandomLoadouts
 
             foreach (var r in (RandomSlot[])Enum.GetValues(typeof(RandomSlot)))
             {
-                var mode = GetMode(team, slot, r);
+                var mode = GetMode(team, loadout, r);
                 if (mode == RandomMode.Off) continue;
                 var fav = mode == RandomMode.Favorites;
 
@@ -493,7 +493,7 @@ public static class RandomLoadouts
         if (sw == null) yield break;
 
         var team = sw.GetEffectiveTeam();
-        var slot = pc.GetEquippedLoadoutIndex(team);
+        var loadout = pc.GetEquippedLoadoutIndex(team);
 
         PlayerCosmetics.Loadout roll = default;
         PlayerCosmetics.LoadoutSlot mask = 0;
@@ -501,7 +501,7 @@ public static class RandomLoadouts
         {
             // Modes are read again for the current team and loadout, so a slot switched Off since
             // the roll, or one that is Off in a newly selected loadout, is skipped.
-            if (GetMode(team, slot, kv.Key) == RandomMode.Off) continue;
+            if (GetMode(team, loadout, kv.Key) == RandomMode.Off) continue;
             switch (kv.Key)
             {
                 case RandomSlot.Club: roll.club = (PlayerCosmeticsSwitcher.CosmeticKey?)kv.Value; mask |= PlayerCosmetics.LoadoutSlot.Club; break;

@@ -38,7 +38,7 @@ namespace SBGCosmetics.Costume
         /// </summary>
         private string _key;
 
-        private SBGCosmetics.Core.CustomCosmetic _costume;
+        private CustomCosmetic _costume;
         private GameObject _instance;
         private CostumeRig _rig;
         /// <summary>
@@ -77,7 +77,7 @@ namespace SBGCosmetics.Costume
         /// </summary>
         private static readonly Dictionary<string, Avatar> TPoseCache = new();
 
-        public SBGCosmetics.Core.CustomCosmetic Costume => _costume;
+        public CustomCosmetic Costume => _costume;
         public GameObject Instance => _instance;
         public PlayerCosmeticsSwitcher Switcher => _sw;
 

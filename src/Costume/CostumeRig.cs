@@ -110,7 +110,7 @@ namespace SBGCosmetics.Costume
             _modelHandler.SetHumanPose(ref rest);
 
             var modelBones = GameHumanoid.ModelBones(modelRoot, modelAvatar, modelAnimator);
-            float gameHipsY = 0f, gameFootY = 0f, modelHipsY = 0f, modelFootY = 0f;
+            float gameHipsY = 0f, gameHeadY = 0f, modelHipsY = 0f, modelHeadY = 0f;
 
             foreach (var kv in GameHumanoid.Map)
             {
@@ -135,7 +135,7 @@ namespace SBGCosmetics.Costume
                 // Hips and Head heights, in each root's local space, feed the scale choice and the
                 // hips ratio.
                 if (kv.Key == HumanBodyBones.Hips) { gameHipsY = gameProxyRoot.InverseTransformPoint(g.position).y; modelHipsY = modelRoot.InverseTransformPoint(m.position).y; }
-                else if (kv.Key == HumanBodyBones.Head) { gameFootY = gameProxyRoot.InverseTransformPoint(g.position).y; modelFootY = modelRoot.InverseTransformPoint(m.position).y; }
+                else if (kv.Key == HumanBodyBones.Head) { gameHeadY = gameProxyRoot.InverseTransformPoint(g.position).y; modelHeadY = modelRoot.InverseTransformPoint(m.position).y; }
             }
 
             _links.Sort((a, b) => a.depth.CompareTo(b.depth));
@@ -146,11 +146,11 @@ namespace SBGCosmetics.Costume
             // The thresholds guard the division; if one fails, scale stays 1. For example, game
             // hips at 0.9 and model hips at 1.2 give 0.75.
             if (scaleMode == CostumeScaleMode.Body && modelHipsY > 0.0001f && gameHipsY > 0.0001f) scale = gameHipsY / modelHipsY;
-            else if (scaleMode == CostumeScaleMode.Head && modelFootY > 0.0001f && gameFootY > 0.0001f) scale = gameFootY / modelFootY;
+            else if (scaleMode == CostumeScaleMode.Head && modelHeadY > 0.0001f && gameHeadY > 0.0001f) scale = gameHeadY / modelHeadY;
             else if (scaleMode == CostumeScaleMode.Height)
             {
                 var h = GameHumanoid.MeasureHeight(modelRoot);
-                if (h > 0.001f) scale = 1.8f / h;
+                if (h > 0.001f) scale = GameHumanoid.GolferHeight / h;
             }
             // A multiplier of zero or below counts as 1, and the result never drops below 0.001.
             // For example, 0.75 with a multiplier of 2 gives 1.5.

@@ -116,8 +116,8 @@ namespace SBGCosmetics.Costume
                 if (repl != null) src = repl;
             }
             // For example, material "Skin" at palette index 3 becomes "Skin_swatch3".
-            var m2 = new Material(src) { name = name + "_swatch" + idx };
-            _created.Add(m2);
+            var copy = new Material(src) { name = name + "_swatch" + idx };
+            _created.Add(copy);
             if (swap != null)
             {
                 if (!string.IsNullOrEmpty(swap.Texture))
@@ -126,8 +126,8 @@ namespace SBGCosmetics.Costume
                     if (tex != null)
                     {
                         // Both texture slots are tried, and whichever the shader declares is set.
-                        if (m2.HasProperty("_MainTex")) m2.SetTexture("_MainTex", tex);
-                        if (m2.HasProperty("_BaseMap")) m2.SetTexture("_BaseMap", tex);
+                        if (copy.HasProperty("_MainTex")) copy.SetTexture("_MainTex", tex);
+                        if (copy.HasProperty("_BaseMap")) copy.SetTexture("_BaseMap", tex);
                     }
                     else Plugin.Log.LogWarning($"{_costume.Id}: swatch texture '{swap.Texture}' not found.");
                 }
@@ -135,16 +135,16 @@ namespace SBGCosmetics.Costume
                 {
                     // Alpha defaults to 1, so [1, 0.5, 0] gives (1, 0.5, 0, 1).
                     var c = new Color(swap.Color[0], swap.Color[1], swap.Color[2], swap.Color.Length > 3 ? swap.Color[3] : 1f);
-                    if (m2.HasProperty("_BaseColor")) m2.SetColor("_BaseColor", c);
+                    if (copy.HasProperty("_BaseColor")) copy.SetColor("_BaseColor", c);
                     // On tinted materials _Color is left for the game's tint, while _BaseColor is
                     // still set.
-                    if (!tint && m2.HasProperty("_Color")) m2.SetColor("_Color", c);
+                    if (!tint && copy.HasProperty("_Color")) copy.SetColor("_Color", c);
                 }
             }
             // The tint comes after the swap, so the game's colour is applied last.
-            if (tint) Tint(m2);
-            _variantCache[(original, idx)] = m2;
-            return m2;
+            if (tint) Tint(copy);
+            _variantCache[(original, idx)] = copy;
+            return copy;
         }
 
         /// <summary>

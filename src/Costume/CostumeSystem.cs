@@ -171,7 +171,7 @@ namespace SBGCosmetics.Costume
             var body = sw.bodyRenderer;
             // Bind poses from GameRigCache take precedence over the mesh's own; either set must
             // pair one-to-one with the bones array.
-            var bodyBones = body.bones; var bindposes = SBGCosmetics.Core.GameRigCache.BodyBindposes ?? body.sharedMesh?.bindposes;
+            var bodyBones = body.bones; var bindposes = GameRigCache.BodyBindposes ?? body.sharedMesh?.bindposes;
             if (bodyBones == null || bindposes == null || bindposes.Length != bodyBones.Length)
                 throw new InvalidOperationException("player body renderer has no usable bind poses");
             // Maps the body renderer's local (mesh) space into rig-root space.
@@ -184,7 +184,7 @@ namespace SBGCosmetics.Costume
                 if (bodyBones[i] != null) restInRoot[bodyBones[i]] = toRoot * bindposes[i].inverse;
             // Rest matrix of any transform: the bind-pose value for a skinned bone, otherwise its
             // current pose relative to the rig root, which covers ancestors that carry no weights.
-            Matrix4x4 bs(Transform t) => restInRoot.TryGetValue(t, out var m) ? m : rigRoot.worldToLocalMatrix * t.localToWorldMatrix;
+            Matrix4x4 Rest(Transform t) => restInRoot.TryGetValue(t, out var m) ? m : rigRoot.worldToLocalMatrix * t.localToWorldMatrix;
 
             // Every bone and its ancestors up to the rig root, each relative to its parent's rest pose.
             var bones = new List<RestBone>();
@@ -199,8 +199,8 @@ namespace SBGCosmetics.Costume
                     // matrix equals its rig-root matrix. Example: parent rest at (0,1,0) and child
                     // rest at (0,1.2,0), both unrotated, give the child a local position of
                     // (0,0.2,0).
-                    var parent = t.parent == rigRoot || t.parent == null ? Matrix4x4.identity : bs(t.parent);
-                    var m = parent.inverse * bs(t);
+                    var parent = t.parent == rigRoot || t.parent == null ? Matrix4x4.identity : Rest(t.parent);
+                    var m = parent.inverse * Rest(t);
                     bones.Add(new RestBone
                     {
                         path = PathFrom(rigRoot, t), position = m.GetColumn(3),

@@ -58,7 +58,7 @@ namespace SBGCosmetics.Costume
         /// spine slots.</summary>
         public static readonly KeyValuePair<HumanBodyBones, string>[] Map = new[]
         {
-            new KeyValuePair<HumanBodyBones, string>(HumanBodyBones.Hips, "Root"),
+            P(HumanBodyBones.Hips, "Root"),
             P(HumanBodyBones.Spine,"Spine1"), P(HumanBodyBones.Chest,"Spine2"), P(HumanBodyBones.UpperChest,"Chest"),
             P(HumanBodyBones.Neck,"Neck"), P(HumanBodyBones.Head,"Head"),
             P(HumanBodyBones.LeftShoulder,"L_Clav"),  P(HumanBodyBones.LeftUpperArm,"L_Shoulder"),

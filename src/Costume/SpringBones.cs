@@ -28,7 +28,7 @@ namespace SBGCosmetics.Costume
             /// Local offset from the bone to its tip, scaled by the bone's lossy scale each tick.
             /// </summary>
             public Vector3 tip;
-            public float s, d, g, maxAngle, carry;
+            public float stiffness, damping, gravity, maxAngle, carry;
             /// <summary>
             /// World positions of the simulated tip this step and last step, plus the pivot's
             /// position at the last tick.
@@ -74,9 +74,9 @@ namespace SBGCosmetics.Costume
                     t = t,
                     restLocal = t.localRotation,
                     tip = tip,
-                    s = Mathf.Lerp(0.01f, 0.5f, Mathf.Clamp01(s.stiffness)),
-                    d = Mathf.Lerp(0.02f, 0.6f, Mathf.Clamp01(s.damping)),
-                    g = Mathf.Clamp01(s.gravity),
+                    stiffness = Mathf.Lerp(0.01f, 0.5f, Mathf.Clamp01(s.stiffness)),
+                    damping = Mathf.Lerp(0.02f, 0.6f, Mathf.Clamp01(s.damping)),
+                    gravity = Mathf.Clamp01(s.gravity),
                     maxAngle = s.maxAngle > 0f ? Mathf.Clamp(s.maxAngle, 1f, 180f) : 180f,
                     carry = 1f - Mathf.Clamp01(s.inertia),
                 });
@@ -139,13 +139,13 @@ namespace SBGCosmetics.Costume
                 if (len < 1e-6f) { continue; }
                 var rest = pos + restOff;
                 // The teleport threshold is half the bone's y scale, but never under 0.5 units.
-                var scale = 0.5f * Mathf.Max(1f, t.lossyScale.y);
+                var teleportDistance = 0.5f * Mathf.Max(1f, t.lossyScale.y);
 
                 // A jump this size is a teleport (loading screen, event handoff), not a step. Treating it as one is
                 // what flings a ribbon across the screen and lets it swing back and forth while it unwinds.
                 bool wasTeleport;
                 if (!j.init) wasTeleport = true;
-                else { var jump = pos - j.lastPos; wasTeleport = jump.sqrMagnitude > scale * scale; }
+                else { var jump = pos - j.lastPos; wasTeleport = jump.sqrMagnitude > teleportDistance * teleportDistance; }
                 if (wasTeleport)
                 { j.prev = j.cur = rest; j.init = true; j.lastPos = pos; }
                 else
@@ -158,10 +158,10 @@ namespace SBGCosmetics.Costume
 
                 if (integrate)
                 {
-                    var vel = (j.cur - j.prev) * (1f - j.d);
+                    var vel = (j.cur - j.prev) * (1f - j.damping);
                     // The damped velocity, a pull toward rest scaled by stiffness, and a downward
-                    // pull of g * s * len.
-                    var goal = j.cur + vel + (rest - j.cur) * j.s + Vector3.down * (j.g * j.s * len);
+                    // pull of gravity * stiffness * len.
+                    var goal = j.cur + vel + (rest - j.cur) * j.stiffness + Vector3.down * (j.gravity * j.stiffness * len);
                     j.prev = j.cur;
                     j.cur = Constrain(goal, pos, restOff, len, j.maxAngle, rest);
                 }

@@ -66,25 +66,24 @@ namespace SBGCosmetics.Patches
         /// <summary>
         /// Missing rigidbody values are printed as "?" rather than failing the whole line.
         /// </summary>
-        internal static void Init(FreezeBomb __instance)
+        internal static void Init(FreezeBomb b)
         {
             try
             {
-                Rigidbody rb = __instance.GetComponent<Rigidbody>();
-                Plugin.Log.LogInfo($"[FreezeBomb] SPAWN frame {Time.frameCount} at {Rel(__instance, __instance.transform.position)} " +
-                    $"rb {(rb != null ? Rel(__instance, rb.position).ToString() : "?")}" +
-                    $" vel {(rb != null ? rb.linearVelocity.ToString() : "?")} prevPos {Rel(__instance, PrevPos(__instance))} radius {Radius(__instance)}");
+                Rigidbody rb = b.GetComponent<Rigidbody>();
+                Plugin.Log.LogInfo($"[FreezeBomb] SPAWN frame {Time.frameCount} at {Rel(b, b.transform.position)} " +
+                    $"rb {(rb != null ? Rel(b, rb.position).ToString() : "?")}" +
+                    $" vel {(rb != null ? rb.linearVelocity.ToString() : "?")} prevPos {Rel(b, PrevPos(b))} radius {Radius(b)}");
             }
             catch (Exception e) { Plugin.Log.LogWarning("freeze log: " + e.Message); }
         }
 
-        internal static void Check(FreezeBomb __instance, bool __result, Vector3 explosionPosition)
+        internal static void Check(FreezeBomb b, bool isHit, Vector3 explosionPosition)
         {
             // The postfix receives the check's return value; only a reported hit is logged.
-            if (!__result) return;
+            if (!isHit) return;
             try
             {
-                FreezeBomb b = __instance;
                 // The queries start at previousPosition with the bomb's collisionRadius and
                 // hittables mask, ignoring triggers, so the log lists what a sphere of that size
                 // touches there.
@@ -112,7 +111,7 @@ namespace SBGCosmetics.Patches
             catch (Exception e) { Plugin.Log.LogWarning("freeze log: " + e.Message); }
         }
 
-        internal static void Explode(FreezeBomb __instance, Vector3 worldPosition)
+        internal static void Explode(FreezeBomb b, Vector3 worldPosition)
         {
             try
             {
@@ -121,7 +120,7 @@ namespace SBGCosmetics.Patches
                 // empty name.
                 StackTrace st = new StackTrace(1, false);
                 string stack = string.Join(" < ", st.GetFrames().Take(3).Select(f => f.GetMethod()?.Name));
-                Plugin.Log.LogInfo($"[FreezeBomb] EXPLODE frame {Time.frameCount} at {Rel(__instance, worldPosition)} travelled {Travelled(__instance):0.##} via {stack}");
+                Plugin.Log.LogInfo($"[FreezeBomb] EXPLODE frame {Time.frameCount} at {Rel(b, worldPosition)} travelled {Travelled(b):0.##} via {stack}");
             }
             catch (Exception e) { Plugin.Log.LogWarning("freeze log: " + e.Message); }
         }

@@ -58,8 +58,6 @@ namespace SBGCosmetics.Patches
         static readonly FieldInfo ModelOverrideField =
             typeof(PlayerCosmeticsObjectSwitcher).GetField("modelOverride", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 
-        static readonly List<Material> Mats = new List<Material>();
-
         /// <summary>
         /// __0 is the target's first argument, the applied material; __args is the whole argument
         /// list, whose second entry VariationOf reads.

@@ -297,14 +297,14 @@ namespace SBGCosmetics.Patches
             if (menu == null) return;
             var slot = CurrentSlot(menu);
             var team = MenuTeam(menu);
-            int hole = MenuLoadout(menu);
+            int loadout = MenuLoadout(menu);
             // Outside a randomizable category, the mode counts as Off, so both tile highlights go
             // dark.
-            var mode = slot == null ? RandomMode.Off : RandomLoadouts.GetMode(team, hole, slot.Value);
+            var mode = slot == null ? RandomMode.Off : RandomLoadouts.GetMode(team, loadout, slot.Value);
             Highlight(_tileRandom, mode == RandomMode.Random);
             Highlight(_tileFav, mode == RandomMode.Favorites);
             // the skin dot row shows the current skin mode too
-            var skinMode = RandomLoadouts.GetMode(team, hole, RandomSlot.Skin);
+            var skinMode = RandomLoadouts.GetMode(team, loadout, RandomSlot.Skin);
             // The active skin dot is shown 25% larger instead of highlighted.
             if (_dotRandom != null) _dotRandom.transform.localScale = Vector3.one * (skinMode == RandomMode.Random ? 1.25f : 1f);
             if (_dotFav != null) _dotFav.transform.localScale = Vector3.one * (skinMode == RandomMode.Favorites ? 1.25f : 1f);
@@ -324,12 +324,12 @@ namespace SBGCosmetics.Patches
             var slot = CurrentSlot(menu);
             if (slot == null) return;
             var team = MenuTeam(menu);
-            int hole = MenuLoadout(menu);
+            int loadout = MenuLoadout(menu);
             // Clicking the active tile turns random off, and clicking the other tile switches
             // mode. For example, Random plus a Favorite click gives Favorites, and Favorites plus
             // a Favorite click gives Off.
-            var next = RandomLoadouts.GetMode(team, hole, slot.Value) == mode ? RandomMode.Off : mode;
-            RandomLoadouts.SetMode(team, hole, slot.Value, next);
+            var next = RandomLoadouts.GetMode(team, loadout, slot.Value) == mode ? RandomMode.Off : mode;
+            RandomLoadouts.SetMode(team, loadout, slot.Value, next);
             // Preview a pick straight away.
             if (next != RandomMode.Off)
             {
@@ -361,12 +361,12 @@ namespace SBGCosmetics.Patches
             var slot = CurrentSlot(menu);
             if (slot == null) return;
             var team = MenuTeam(menu);
-            int hole = MenuLoadout(menu);
+            int loadout = MenuLoadout(menu);
             // Writes only when a mode is actually on, so plain picks in normal mode change
             // nothing.
-            if (RandomLoadouts.GetMode(team, hole, slot.Value) != RandomMode.Off)
+            if (RandomLoadouts.GetMode(team, loadout, slot.Value) != RandomMode.Off)
             {
-                RandomLoadouts.SetMode(team, hole, slot.Value, RandomMode.Off);
+                RandomLoadouts.SetMode(team, loadout, slot.Value, RandomMode.Off);
                 RefreshTiles(menu);
             }
         }
@@ -391,7 +391,7 @@ namespace SBGCosmetics.Patches
             if (_dotRandom == null) _dotRandom = MakeDot(menu, row, RandomMode.Random);
             if (_dotFav == null) _dotFav = MakeDot(menu, row, RandomMode.Favorites);
             // The dots follow the row: if every colour button is hidden, so are they.
-            bool visible = System.Linq.Enumerable.Any(menu.skinColorButtons, b => b != null && b.gameObject.activeSelf);
+            bool visible = menu.skinColorButtons.Any(b => b != null && b.gameObject.activeSelf);
             _dotRandom.SetActive(visible); _dotFav.SetActive(visible);
             // keep them last in the row
             _dotRandom.transform.SetAsLastSibling(); _dotFav.transform.SetAsLastSibling();
@@ -439,10 +439,10 @@ namespace SBGCosmetics.Patches
             var menu = _menu;
             if (menu == null) return;
             var team = MenuTeam(menu);
-            int hole = MenuLoadout(menu);
+            int loadout = MenuLoadout(menu);
             // Toggles the same way as OnRandomTile: clicking the active mode turns it off.
-            var next = RandomLoadouts.GetMode(team, hole, RandomSlot.Skin) == mode ? RandomMode.Off : mode;
-            RandomLoadouts.SetMode(team, hole, RandomSlot.Skin, next);
+            var next = RandomLoadouts.GetMode(team, loadout, RandomSlot.Skin) == mode ? RandomMode.Off : mode;
+            RandomLoadouts.SetMode(team, loadout, RandomSlot.Skin, next);
             if (next != RandomMode.Off)
             {
                 // A negative index means no colour was available, so no preview is shown.
@@ -465,10 +465,10 @@ namespace SBGCosmetics.Patches
             // file's own previews are ignored.
             if (Applying || !isPlayerSelection || menu == null) return;
             var team = MenuTeam(menu);
-            int hole = MenuLoadout(menu);
-            if (RandomLoadouts.GetMode(team, hole, RandomSlot.Skin) != RandomMode.Off)
+            int loadout = MenuLoadout(menu);
+            if (RandomLoadouts.GetMode(team, loadout, RandomSlot.Skin) != RandomMode.Off)
             {
-                RandomLoadouts.SetMode(team, hole, RandomSlot.Skin, RandomMode.Off);
+                RandomLoadouts.SetMode(team, loadout, RandomSlot.Skin, RandomMode.Off);
                 RefreshTiles(menu);
             }
         }
